@@ -16,8 +16,7 @@ namespace RallaLia.PKM.StartupBooster.Tests
 		{
 			using (StartupBooster booster = new StartupBooster())
 			{
-				Assert.Equal(1, booster.Controls.Count);
-				Control first = booster.Controls[0];
+				Control first = (Control)Assert.Single(booster.Controls);
 				Assert.Equal("RallaLia.PKM.Mobilizer.Mobilizer", first.GetType().FullName);
 				Assert.Equal("Mobilizer", first.AccessibleName);
 
@@ -26,9 +25,9 @@ namespace RallaLia.PKM.StartupBooster.Tests
 				Assert.Equal(15 * 60 * 1000, timer.Interval);
 
 				typeof(Timer).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(timer, new object[] { EventArgs.Empty });
-				Assert.Equal(1, booster.Controls.Count);
-				Assert.NotSame(first, booster.Controls[0]);
-				Assert.Equal("RallaLia.PKM.Mobilizer.Mobilizer", booster.Controls[0].GetType().FullName);
+				Control second = (Control)Assert.Single(booster.Controls);
+				Assert.NotSame(first, second);
+				Assert.Equal("RallaLia.PKM.Mobilizer.Mobilizer", second.GetType().FullName);
 				Assert.True(first.IsDisposed);
 			}
 		}
