@@ -66,8 +66,9 @@ namespace RallaLia.PKM.StartupBooster
 				{
 					Application.Run(new StartupBooster());
 				}
-				catch (Exception )
+				catch (Exception e)
 				{
+					Console.Error.WriteLine(e);
 				}
 			}
 			else if (args.GetLength(0) == 1 && args[0].ToLower().Equals("kill") && prior != null)

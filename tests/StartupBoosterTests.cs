@@ -48,6 +48,7 @@ namespace RallaLia.PKM.StartupBooster.Tests
 				monoOptions + " \"" + Path.Combine(folder, "StartupBooster.exe") + "\" " + args);
 			info.UseShellExecute = false;
 			info.RedirectStandardOutput = true;
+			info.RedirectStandardError = true;
 			Process process = Process.Start(info);
 			m_Started.Add(process);
 			return process;
@@ -67,7 +68,7 @@ namespace RallaLia.PKM.StartupBooster.Tests
 		}
 
 		[Fact]
-		public void EndsQuietlyWithoutTheMobilizerDll()
+		public void EndsSayingWhyWithoutTheMobilizerDll()
 		{
 			string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 			Directory.CreateDirectory(folder);
@@ -75,7 +76,9 @@ namespace RallaLia.PKM.StartupBooster.Tests
 			{
 				foreach (string name in new[] { "StartupBooster", "StartupBooster.exe" })
 					File.Copy(Path.Combine(Out, name), Path.Combine(folder, name));
-				AssertEndsWithZero(Start(folder, ""));
+				Process process = Start(folder, "");
+				AssertEndsWithZero(process);
+				Assert.Contains("RallaLia.PKM.Mobilizer.dll", process.StandardError.ReadToEnd());
 			}
 			finally
 			{
