@@ -133,7 +133,7 @@ namespace RallaLia.PKM.StartupBooster
 			{
 				// If the type is absent or not a UserControl, this yields null and setting
 				// AccessibleName below throws.
-				m_Mobilizer = (UserControl)(m_MobilizerDllAssembly.CreateInstance(MobilizerClassName) as UserControl);
+				m_Mobilizer = m_MobilizerDllAssembly.CreateInstance(MobilizerClassName) as UserControl;
 			}
 			catch (Exception)
 			{
